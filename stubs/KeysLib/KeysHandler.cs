@@ -76,10 +76,11 @@ namespace KeysLib.KeysHandling
             {
                 objAes.Key = objKey.Key;
                 objAes.GenerateIV();
-                byte[] bytCipher = objAes.EncryptCbc(objEncoding.GetBytes(strText), objAes.IV);
-                byte[] bytResult = new byte[objAes.IV.Length + bytCipher.Length];
-                objAes.IV.CopyTo(bytResult, 0);
-                bytCipher.CopyTo(bytResult, objAes.IV.Length);
+                byte[] bytIV = objAes.IV;
+                byte[] bytCipher = objAes.EncryptCbc(objEncoding.GetBytes(strText), bytIV);
+                byte[] bytResult = new byte[bytIV.Length + bytCipher.Length];
+                bytIV.CopyTo(bytResult, 0);
+                bytCipher.CopyTo(bytResult, bytIV.Length);
                 return Convert.ToBase64String(bytResult);
             }
         }
