@@ -32,6 +32,7 @@ namespace CyreZo
         private static bool m_blnLog;
         private static bool m_blnEncLog;
         private static EncDecHandler m_encdecHandler;
+        private static readonly object m_objInstanceLock = new object();
         #endregion
         #region Properties
         public static bool DebugTrace
@@ -128,10 +129,13 @@ namespace CyreZo
         /// </summary>
         public static BugsHandler getHandler()
         {
-            if (!m_blnInstance)
+            lock (m_objInstanceLock)
             {
-                m_objExc = new BugsHandler();
-                m_blnInstance = true;
+                if (!m_blnInstance)
+                {
+                    m_objExc = new BugsHandler();
+                    m_blnInstance = true;
+                }
             }
 
             return m_objExc;
@@ -210,7 +214,7 @@ namespace CyreZo
         /// </summary>
         public void Log(Exception objExc, bool blnThrow)
         {
-            StreamWriter objStreamWriter;
+            StreamWriter objStreamWriter = null;
             StringBuilder objExcMsg = null;
             try
             {
@@ -247,8 +251,8 @@ namespace CyreZo
                             openCollections(Assembly.GetCallingAssembly());
                         phandler = m_encdecHandler.Handler;
                         // The collection must contain a key named "KeyForLogs"; if the lookup or
-                        // encryption throws, the catch below only traces the error and the entry
-                        // is lost.
+                        // encryption throws, the catch below traces the error and closes the
+                        // writer, and the entry is lost from the field that failed on.
                         pkey = phandler.Keys["KeyForLogs"];
                         // Each field is encrypted separately as ASCII text and followed by the "_"
                         // separator, so a reader must split on that separator before decrypting.
@@ -274,8 +278,10 @@ namespace CyreZo
             catch (Exception exc)
             {
                 // Any failure to open or write the log file is swallowed here and only sent to
-                // trace.
+                // trace; a writer that was opened is still closed.
                 this.LogTraceException(exc);
+                if (objStreamWriter != null)
+                    objStreamWriter.Close();
             }
             finally
             {
@@ -303,7 +309,7 @@ namespace CyreZo
         }
         public void Log(string strCaller, string strMsg)
         {
-            StreamWriter objStreamWriter;
+            StreamWriter objStreamWriter = null;
             try
             {
                 Monitor.Enter(this);
@@ -347,6 +353,8 @@ namespace CyreZo
             catch (Exception exc)
             {
                 this.LogTraceException(exc);
+                if (objStreamWriter != null)
+                    objStreamWriter.Close();
             }
             finally
             {
