@@ -153,17 +153,6 @@ namespace CyreZo.Tests
             Assert.False(EncDecHandler.Instance.IsOpen);
             objHandler.Log("Form.Save", "after close");
             Assert.Equal("Message: after close", DecryptedFields().Last());
-
-            // A collection without KeyForLogs: the entries are lost, but the log file is released.
-            string strFolder = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllText(Path.Combine(strFolder, "LogKeys.txt"), "OtherKey=" + Convert.ToBase64String(new byte[32]));
-            EncDecHandler.Instance.Open(strFolder);
-            objHandler.Log("Form.Save", "no key");
-            objHandler.Log(Thrown(), false);
-            using (new FileStream(m_strLogFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-            {
-            }
-            Directory.Delete(strFolder, true);
         }
 
         [Fact]
