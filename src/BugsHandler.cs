@@ -175,7 +175,7 @@ namespace CyreZo
             StackTrace trace = new StackTrace();
             StackFrame frame = trace.GetFrame(1);
 
-            TraceMessage(((MemberInfo)frame.GetMethod()).DeclaringType.Name + "." + ((MemberInfo)frame.GetMethod()).Name, strMsg);
+            TraceMessage(frame.GetMethod().DeclaringType.Name + "." + frame.GetMethod().Name, strMsg);
 
             frame = null;
             trace = null;
@@ -241,7 +241,7 @@ namespace CyreZo
                         
                         objStreamWriter.WriteLine("Message: " + objExcMsg.ToString());
                         if (objExc.StackTrace != null)
-                            objStreamWriter.WriteLine("StackTrace: " + objExc.StackTrace.ToString());
+                            objStreamWriter.WriteLine("StackTrace: " + objExc.StackTrace);
                     }
                     else
                     {
@@ -302,7 +302,7 @@ namespace CyreZo
             StackTrace trace = new StackTrace();
             StackFrame frame = trace.GetFrame(1);
 
-            Log(((MemberInfo)frame.GetMethod()).DeclaringType.Name + "." + ((MemberInfo)frame.GetMethod()).Name, strMsg);
+            Log(frame.GetMethod().DeclaringType.Name + "." + frame.GetMethod().Name, strMsg);
 
             frame = null;
             trace = null;
