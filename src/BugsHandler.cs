@@ -110,7 +110,6 @@ namespace CyreZo
         static BugsHandler()
         {
             m_blnInstance = false;
-            m_blnInstance = false;
             m_strLogFilePath = "";
             m_blnDebugTrace = false;
             m_blnLog = false;
