@@ -26,7 +26,7 @@ namespace CyreZo
 
         #region Global vars
         private static bool m_blnInstance;
-        private static BugsHandler m_objExc;
+        private static BugsHandler m_objInstance;
         private static bool m_blnDebugTrace;
         private static string m_strLogFilePath;
         private static bool m_blnLog;
@@ -132,12 +132,12 @@ namespace CyreZo
             {
                 if (!m_blnInstance)
                 {
-                    m_objExc = new BugsHandler();
+                    m_objInstance = new BugsHandler();
                     m_blnInstance = true;
                 }
             }
 
-            return m_objExc;
+            return m_objInstance;
         }
         #endregion
 
