@@ -90,9 +90,7 @@ namespace CyreZo
         /// </summary>
         private void openCollections(Assembly callingAssembly)
         {
-            string strCurrentPath;
-            strCurrentPath = Path.GetDirectoryName(callingAssembly.Location);
-            m_encdecHandler.Open(strCurrentPath);
+            m_encdecHandler.Open(Path.GetDirectoryName(callingAssembly.Location));
         }
         private void closeCollections()
         {
