@@ -140,7 +140,7 @@ namespace CyreZo
         #endregion
 
 
-        #region Publac Tracing
+        #region Public Tracing
 
         public void TraceException(Exception objExc)
         {
